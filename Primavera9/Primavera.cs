@@ -1,0 +1,216 @@
+using System;
+using System.Data;
+using System.Globalization;
+using ErpStubCore;
+using KappsUtils;
+#if V10
+using PrimaveraV10Api;
+#else
+using PrimaveraV9Api;
+#endif
+
+// One source for both Primavera adapters: built as Primavera9 on the V9 API and, with V10
+// defined, as Primavera10 on the V10 API. MainWindow calls both with the same members.
+#if V10
+namespace Primavera10
+{
+    public static class Primavera10
+#else
+namespace Primavera9
+{
+    public static class Primavera9
+#endif
+    {
+        /// <summary>
+        /// Opens company CODIGO_EMPRESA of instance BDSISTEMA with the ERP user, on platform
+        /// iPlataforma.
+        /// </summary>
+        public static bool pInitAPI(out string sMsg)
+        {
+            sMsg = "";
+            try
+            {
+                return cMotorPrimavera.AbreEmpresa(cAppUtils.BDSISTEMA, cAppUtils.CODIGO_EMPRESA, cAppUtils.UTILIZADOR_ERP, cAppUtils.PASSWORD_ERP, cAppUtils.iPlataforma, out sMsg);
+            }
+            catch (Exception ex)
+            {
+                sMsg = ex.Message;
+                return false;
+            }
+        }
+
+        public static void pDisposeAPI()
+        {
+            cMotorPrimavera.Motor.FechaEmpresa();
+        }
+
+        /// <summary>
+        /// Classifies cAppUtils.sTipoDoc from its definition in the ERP: sales C, purchases F,
+        /// stock S; internal documents I, or C / F when the type names that kind of entity.
+        /// </summary>
+        public static void pTipoDocIntegrar(out string sCFType, out bool bVendas, out bool bEncomendas, out bool bCompras, out bool bInternos, out bool bStock, out string sMsg)
+        {
+            sCFType = "";
+            sMsg = "";
+            bVendas = bEncomendas = bCompras = bInternos = bStock = false;
+
+            cTipoDoc oTipo = cMotorPrimavera.Motor.TipoDoc(cAppUtils.sTipoDoc);
+            switch (oTipo == null ? "" : oTipo.Modulo)
+            {
+                case "V":
+                    sCFType = "C";
+                    bEncomendas = oTipo.Encomenda;
+                    bVendas = !oTipo.Encomenda;
+                    break;
+                case "C":
+                    sCFType = "F";
+                    bEncomendas = oTipo.Encomenda;
+                    bCompras = !oTipo.Encomenda;
+                    break;
+                case "S":
+                    sCFType = "S";
+                    bStock = true;
+                    break;
+                case "I":
+                    sCFType = oTipo.TipoEntidade == "C" || oTipo.TipoEntidade == "F" ? oTipo.TipoEntidade : "I";
+                    bInternos = true;
+                    break;
+                default:
+                    sMsg = "Tipo de documento '" + cAppUtils.sTipoDoc + "' não existe no ERP ou não é integrável";
+                    break;
+            }
+        }
+
+        public static void pDocVendas(DataTable dtLinhas, string sQtyReserva, string sCabField1, string sCabField2, string sCabField3, string sLinField1, string sLinField2, string sLinField3, out string sMsg)
+        {
+            pDocumento("V", dtLinhas, sQtyReserva, new[] { sCabField1, sCabField2, sCabField3 }, new[] { sLinField1, sLinField2, sLinField3 }, out sMsg);
+        }
+
+        public static void pDocCompras(DataTable dtLinhas, string sCabField1, string sCabField2, string sCabField3, string sLinField1, string sLinField2, string sLinField3, out string sMsg)
+        {
+            pDocumento("C", dtLinhas, null, new[] { sCabField1, sCabField2, sCabField3 }, new[] { sLinField1, sLinField2, sLinField3 }, out sMsg);
+        }
+
+        public static void pDocStock(DataTable dtLinhas, string sCabField1, string sCabField2, string sCabField3, string sLinField1, string sLinField2, string sLinField3, out string sMsg)
+        {
+            pDocumento("S", dtLinhas, null, new[] { sCabField1, sCabField2, sCabField3 }, new[] { sLinField1, sLinField2, sLinField3 }, out sMsg);
+        }
+
+        public static void PDocInternos(DataTable dtLinhas, string sCabField1, string sCabField2, string sCabField3, string sLinField1, string sLinField2, string sLinField3, out string sMsg)
+        {
+            pDocumento("I", dtLinhas, null, new[] { sCabField1, sCabField2, sCabField3 }, new[] { sLinField1, sLinField2, sLinField3 }, out sMsg);
+        }
+
+        /// <summary>
+        /// Posts one count document a header row, of the user's TIPO_DOC_CONTAGENS type, then marks
+        /// the count's lines as synchronised.
+        /// </summary>
+        public static void pInventario(DataTable dtCab, DataTable dtLin, int iTipoContagem, ref string sMsg)
+        {
+            try
+            {
+                DataTable dtTipo = cDatabase.ERP_RunQryWithParams("SELECT ParameterValue FROM u_Kapps_Parameters WHERE ParameterID = 'TIPO_DOC_CONTAGENS' AND ParameterType = 'USR' AND ParameterGroup = ? AND APPCODE = 'SYT'", out sMsg, cAppUtils.sUserIntegracao);
+                if (sMsg != "") return;
+
+                foreach (DataRow drCab in dtCab.Rows)
+                {
+                    cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = dtTipo.Rows.Count > 0 ? dtTipo.Rows[0][0].ToString() : "", Serie = cAppUtils.sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
+                    foreach (DataRow dr in dtLin.Rows)
+                    {
+                        oDoc.Linhas.Add(new cLinha { Artigo = dr["Ref"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["SerialNumber"].ToString(), Validade = dr["Validade"].ToString(), Quantidade = pNumero(dr["Qty"]) });
+                    }
+                    if (!cMotorPrimavera.Motor.Grava(oDoc, out sMsg)) return;
+
+                    // Count type 1 lines hang on the header's CabKey, the others on its Stamp.
+                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+                    if (sMsg != "") return;
+                }
+            }
+            catch (Exception ex)
+            {
+                sMsg = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Prints a document, opening the API for the call when it is not open.
+        /// </summary>
+        public static void Imprime(string sTipoDoc, string sSerie, int iNumero, string sFilial, short iCopias, string sReport, ref string sMsg)
+        {
+            bool bAbre = cMotorPrimavera.Motor.EmpresaAberta == "";
+            if (bAbre && !pInitAPI(out sMsg)) return;
+
+            cMotorPrimavera.Motor.Imprime(new cImpressao { Tipo = sTipoDoc, Serie = sSerie, Numero = iNumero, Filial = sFilial, Copias = iCopias, Report = sReport }, out sMsg);
+            if (bAbre) pDisposeAPI();
+        }
+
+        /// <summary>
+        /// Turns the lines into one document of type sTipoDoc and series sSeccao in the given
+        /// module, marks them integrated and prints the new document when PRINT_DOCUMENT is 1.
+        /// </summary>
+        private static void pDocumento(string sModulo, DataTable dtLinhas, string sQtyReserva, string[] aCabFields, string[] aLinFields, out string sMsg)
+        {
+            sMsg = "";
+            try
+            {
+                DataRow drCab = dtLinhas.Rows[0];
+                cDocumento oDoc = new cDocumento { Modulo = sModulo, Tipo = cAppUtils.sTipoDoc, Serie = cAppUtils.sSeccao, DocExterno = drCab["ExternalDocNum"].ToString() };
+                if (sModulo != "S")
+                {
+                    oDoc.TipoEntidade = drCab["EntityType"].ToString();
+                    oDoc.Entidade = drCab["EntityNumber"].ToString();
+                }
+                if (sQtyReserva != null) oDoc.Cabecalho["ReservaQuantidades"] = sQtyReserva;
+                pCamposUtil(oDoc.CamposUtil, drCab, "CabUserField", aCabFields);
+
+                foreach (DataRow dr in dtLinhas.Rows)
+                {
+                    cLinha oLinha = new cLinha { Artigo = dr["Ref"].ToString(), Descricao = dr["Description"].ToString(), Quantidade = pNumero(dr["Qty"]), Unidade = dr["QtyUM"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), ArmazemOrigem = dr["WarehouseOut"].ToString(), LocalizacaoOrigem = dr["LocationOut"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["Serial"].ToString(), Validade = dr["Validade"].ToString(), Preco = pNumero(dr["UnitPrice"]) };
+                    if (dr["StampBi"].ToString() != "")
+                    {
+                        oLinha.DocOrigem = dr["StampBo"].ToString();
+                        oLinha.LinhaOrigem = dr["StampBi"].ToString();
+                    }
+                    pCamposUtil(oLinha.CamposUtil, dr, "LinUserField", aLinFields);
+                    oDoc.Linhas.Add(oLinha);
+                }
+
+                if (!cMotorPrimavera.Motor.Grava(oDoc, out sMsg)) return;
+
+                foreach (DataRow dr in dtLinhas.Rows)
+                {
+                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_DossierLin SET Integrada = 'S' WHERE StampLin = ?", out sMsg, dr["StampLin"].ToString());
+                    if (sMsg != "") return;
+                }
+
+                // After a posting the document is printed at the company's main branch, "000".
+                if (cAppUtils.iImprimeDocumento == 1)
+                {
+                    Imprime(oDoc.Tipo, oDoc.Serie, oDoc.Numero, "000", cAppUtils.iNumeroCopias, cAppUtils.sNomeReport, ref sMsg);
+                    if (sMsg != "") sMsg = "Documento " + oDoc.Tipo + " " + oDoc.Serie + "/" + oDoc.Numero + " integrado, erro a imprimir: " + sMsg;
+                }
+            }
+            catch (Exception ex)
+            {
+                sMsg = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Copies each user field that has an ERP field name from its column (prefix + 1..3); the
+        /// column is read only then, as it is missing otherwise.
+        /// </summary>
+        private static void pCamposUtil(System.Collections.Generic.Dictionary<string, object> dCampos, DataRow dr, string sPrefixo, string[] aNomes)
+        {
+            for (int i = 0; i < aNomes.Length; i++)
+            {
+                if (aNomes[i] != "") dCampos[aNomes[i]] = dr[sPrefixo + (i + 1)];
+            }
+        }
+
+        private static double pNumero(object oValor)
+        {
+            return oValor == DBNull.Value ? 0 : Convert.ToDouble(oValor, CultureInfo.InvariantCulture);
+        }
+    }
+}
