@@ -1,0 +1,171 @@
+using System;
+using System.Data;
+using System.Globalization;
+using ErpStubCore;
+using KappsUtils;
+using Sage100cApi;
+
+namespace Sage100c
+{
+    public static class Sage100c
+    {
+        /// <summary>
+        /// Opens company CODIGO_EMPRESA with the ERP user. The ERP allows one open session: a second
+        /// one fails with code -1.
+        /// </summary>
+        public static bool pInitAPI(out string sMsg)
+        {
+            sMsg = "";
+            try
+            {
+                int iCodigo = cMotorSage100c.AbreSessao(cAppUtils.CODIGO_EMPRESA, cAppUtils.UTILIZADOR_ERP, cAppUtils.PASSWORD_ERP);
+                if (iCodigo != 0) sMsg = "Erro a inicializar API (" + iCodigo + ")";
+            }
+            catch (Exception ex)
+            {
+                sMsg = ex.Message;
+            }
+            return sMsg == "";
+        }
+
+        public static void pDisposeAPI()
+        {
+            cMotorSage100c.Motor.FechaEmpresa();
+        }
+
+        /// <summary>
+        /// Classifies cAppUtils.sTipoDoc from its definition in the ERP: sales C, purchases F,
+        /// stock S, transfers T (stock and transfers both set bStock).
+        /// </summary>
+        public static void pTipoDocIntegrar(out string sCFType, out bool bVendas, out bool bEncomendas, out bool bCompras, out bool bInternos, out bool bStock, out string sMsg)
+        {
+            sCFType = "";
+            sMsg = "";
+            bVendas = bEncomendas = bCompras = bInternos = bStock = false;
+
+            cTipoDoc oTipo = cMotorSage100c.Motor.TipoDoc(cAppUtils.sTipoDoc);
+            switch (oTipo == null ? "" : oTipo.Modulo)
+            {
+                case "V":
+                    sCFType = "C";
+                    bEncomendas = oTipo.Encomenda;
+                    bVendas = !oTipo.Encomenda;
+                    break;
+                case "C":
+                    sCFType = "F";
+                    bEncomendas = oTipo.Encomenda;
+                    bCompras = !oTipo.Encomenda;
+                    break;
+                case "S":
+                case "T":
+                    sCFType = oTipo.Modulo;
+                    bStock = true;
+                    break;
+                default:
+                    sMsg = "Tipo de documento '" + cAppUtils.sTipoDoc + "' não existe no ERP ou não é integrável";
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The origin of a document type in the ERP: 1 when its movement is reversed.
+        /// </summary>
+        public static void pORIGEM(string sTipoDoc, string sSeccao, out int iAF, out string sMsg)
+        {
+            cTipoDoc oTipo = cMotorSage100c.Motor.TipoDoc(sTipoDoc);
+            iAF = oTipo == null ? 0 : oTipo.Origem;
+            sMsg = oTipo == null ? "Tipo de documento '" + sTipoDoc + "' (série " + sSeccao + ") não existe no ERP" : "";
+        }
+
+        /// <summary>
+        /// Posts the lines as one document of kind iTipo (1 purchases, 2 sales, 3 stock,
+        /// 4 transfer) in direction iDirecao (0 reversed movement), with sector and currency on
+        /// the header, then marks the lines integrated.
+        /// </summary>
+        public static void pDocs(DataTable dtLinhas, string sSetor, string sMoeda, int iDirecao, int iTipo, string sCabField1, string sCabField2, string sCabField3, string sLinField1, string sLinField2, string sLinField3, out string sMsg)
+        {
+            sMsg = "";
+            try
+            {
+                string[] aCampos = { sCabField1, sCabField2, sCabField3, sLinField1, sLinField2, sLinField3 };
+                DataRow drCab = dtLinhas.Rows[0];
+                cDocumento oDoc = new cDocumento { Modulo = "CVST".Substring(iTipo - 1, 1), Tipo = cAppUtils.sTipoDoc, Serie = cAppUtils.sSeccao, DocExterno = drCab["ExternalDocNum"].ToString() };
+                oDoc.Cabecalho["Setor"] = sSetor;
+                oDoc.Cabecalho["Moeda"] = sMoeda;
+                oDoc.Cabecalho["Direcao"] = iDirecao.ToString(CultureInfo.InvariantCulture);
+                if (iTipo <= 2)
+                {
+                    oDoc.TipoEntidade = drCab["EntityType"].ToString();
+                    oDoc.Entidade = drCab["EntityNumber"].ToString();
+                }
+                for (int i = 0; i < 3; i++)
+                {
+                    if (aCampos[i] != "") oDoc.CamposUtil[aCampos[i]] = drCab["CabUserField" + (i + 1)];
+                }
+
+                foreach (DataRow dr in dtLinhas.Rows)
+                {
+                    cLinha oLinha = new cLinha { Artigo = dr["Ref"].ToString(), Descricao = dr["Description"].ToString(), Quantidade = pNumero(dr["Qty"]), Unidade = dr["QtyUM"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), ArmazemOrigem = dr["WarehouseOut"].ToString(), LocalizacaoOrigem = dr["LocationOut"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["Serial"].ToString(), Validade = dr["Validade"].ToString(), Preco = pNumero(dr["UnitPrice"]) };
+                    if (dr["StampBi"].ToString() != "")
+                    {
+                        oLinha.DocOrigem = dr["StampBo"].ToString();
+                        oLinha.LinhaOrigem = dr["StampBi"].ToString();
+                    }
+                    for (int i = 3; i < 6; i++)
+                    {
+                        if (aCampos[i] != "") oLinha.CamposUtil[aCampos[i]] = dr["LinUserField" + (i - 2)];
+                    }
+                    oDoc.Linhas.Add(oLinha);
+                }
+
+                if (!cMotorSage100c.Motor.Grava(oDoc, out sMsg)) return;
+
+                foreach (DataRow dr in dtLinhas.Rows)
+                {
+                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_DossierLin SET Integrada = 'S' WHERE StampLin = ?", out sMsg, dr["StampLin"].ToString());
+                    if (sMsg != "") return;
+                }
+            }
+            catch (Exception ex)
+            {
+                sMsg = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Posts one count document of type sTipoDoc a header row, with sector, currency and VAT
+        /// regime on the header, then marks the count's lines as synchronised.
+        /// </summary>
+        public static void pInventario(DataTable dtCab, DataTable dtLin, string sSetor, string sMoeda, string sTipoDoc, string sRegimeIva, int iTipoContagem, ref string sMsg)
+        {
+            try
+            {
+                foreach (DataRow drCab in dtCab.Rows)
+                {
+                    cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = sTipoDoc, Serie = cAppUtils.sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
+                    oDoc.Cabecalho["Setor"] = sSetor;
+                    oDoc.Cabecalho["Moeda"] = sMoeda;
+                    oDoc.Cabecalho["RegimeIva"] = sRegimeIva;
+                    foreach (DataRow dr in dtLin.Rows)
+                    {
+                        oDoc.Linhas.Add(new cLinha { Artigo = dr["Ref"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["SerialNumber"].ToString(), Validade = dr["Validade"].ToString(), Quantidade = pNumero(dr["Qty"]) });
+                    }
+                    if (!cMotorSage100c.Motor.Grava(oDoc, out sMsg)) return;
+
+                    // Count type 1 lines hang on the header's CabKey, the others on its Stamp.
+                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+                    if (sMsg != "") return;
+                }
+            }
+            catch (Exception ex)
+            {
+                sMsg = ex.Message;
+            }
+        }
+
+        private static double pNumero(object oValor)
+        {
+            return oValor == DBNull.Value ? 0 : Convert.ToDouble(oValor, CultureInfo.InvariantCulture);
+        }
+    }
+}
