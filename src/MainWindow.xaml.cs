@@ -1991,6 +1991,7 @@ namespace Driver_GALDERO_V30
             KappsUtils.cAppUtils.SoapEntradaStock = SoapEntradaStockText.Text;
             KappsUtils.cAppUtils.WebRequestTransferenciaStock = WebRequestTransferenciaText.Text;
             KappsUtils.cAppUtils.SoapTransferenciaStock = SoapTransferenciaText.Text;
+            KappsUtils.cAppUtils.SendysIntegraUnidade = CBIntegraUnidade.IsChecked == true;
            
             // IsChecked is a nullable bool; its text is "True" or "False" here because the
             // checkbox is not three-state. An indeterminate state would give empty text and make
@@ -2090,16 +2091,16 @@ namespace Driver_GALDERO_V30
                 string t_serv = "";
                 string t_odbc = "";
 
-                // These are crossed compared with ActualizarVariaveisGlobais: with ODBC selected
-                // the text goes in as the server, with SQL Server it goes in as the ODBC name.
+                // As in ActualizarVariaveisGlobais: with ODBC selected the text is the ODBC name,
+                // with SQL Server it is the server.
                 if (ConnectionTypeCB.SelectedIndex == 0)
                 {
-                    t_serv = ServerTB.Text;
-                    t_odbc = "";
-                }
-                else {
                     t_serv = "";
                     t_odbc = ServerTB.Text;
+                }
+                else {
+                    t_serv = ServerTB.Text;
+                    t_odbc = "";
                 }
 
                 this.Cursor = Cursors.Wait;
