@@ -1,7 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using ErpComum;
 using ErpStubCore;
 using EticadataApi;
 using KappsUtils;
@@ -128,11 +128,9 @@ namespace Eticadata19
                 {
                     cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = sTipoDoc, Serie = cAppUtils.sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
                     oDoc.Cabecalho["Exercicio"] = cAppUtils.CODEXER;
-                    oDoc.Linhas.AddRange(pLinhasContagem(dtLin));
+                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
                     if (!cMotorEticadata.Motor.Grava(oDoc, out sMsg)) return;
-
-                    // Count type 1 lines hang on the header's CabKey, the others on its Stamp.
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
                     if (sMsg != "") return;
                 }
             }
@@ -160,7 +158,7 @@ namespace Eticadata19
                 DataTable dtLin = cDatabase.ERP_RunQryWithParams("SELECT Ref, Warehouse, Location, Lot, SerialNumber, Validade, Qty FROM u_Kapps_StockLines WHERE " + sCondicao, out sMsg, aValores);
                 if (sMsg != "") return;
 
-                if (!cMotorEticadata.GravaContagem(sTipoDoc, sExercicio, sSeccao, iNumero, iNumContagem, pLinhasContagem(dtLin), out sMsg)) return;
+                if (!cMotorEticadata.GravaContagem(sTipoDoc, sExercicio, sSeccao, iNumero, iNumContagem, cErpComum.pLinhasContagem(dtLin), out sMsg)) return;
 
                 cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + sCondicao, out sMsg, aValores);
             }
@@ -168,16 +166,6 @@ namespace Eticadata19
             {
                 sMsg = ex.Message;
             }
-        }
-
-        private static List<cLinha> pLinhasContagem(DataTable dtLin)
-        {
-            List<cLinha> lLinhas = new List<cLinha>();
-            foreach (DataRow dr in dtLin.Rows)
-            {
-                lLinhas.Add(new cLinha { Artigo = dr["Ref"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["SerialNumber"].ToString(), Validade = dr["Validade"].ToString(), Quantidade = pNumero(dr["Qty"]) });
-            }
-            return lLinhas;
         }
 
         /// <summary>
@@ -205,12 +193,7 @@ namespace Eticadata19
 
                 foreach (DataRow dr in dtLinhas.Rows)
                 {
-                    cLinha oLinha = new cLinha { Artigo = dr["Ref"].ToString(), Descricao = dr["Description"].ToString(), Quantidade = pNumero(dr["Qty"]), Unidade = dr["QtyUM"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), ArmazemOrigem = dr["WarehouseOut"].ToString(), LocalizacaoOrigem = dr["LocationOut"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["Serial"].ToString(), Validade = dr["Validade"].ToString(), Preco = pNumero(dr["UnitPrice"]) };
-                    if (bLigaOrigem && dr["StampBi"].ToString() != "")
-                    {
-                        oLinha.DocOrigem = dr["StampBo"].ToString();
-                        oLinha.LinhaOrigem = dr["StampBi"].ToString();
-                    }
+                    cLinha oLinha = cErpComum.pLinha(dr, bLigaOrigem);
                     for (int i = 3; i < 6; i++)
                     {
                         if (aCampos[i] != "") oLinha.CamposUtil[aCampos[i]] = pConverte(dr["LinUserField" + (i - 2)], aTipos[i]);
@@ -220,11 +203,7 @@ namespace Eticadata19
 
                 if (!cMotorEticadata.Motor.Grava(oDoc, out sMsg)) return;
 
-                foreach (DataRow dr in dtLinhas.Rows)
-                {
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_DossierLin SET Integrada = 'S' WHERE StampLin = ?", out sMsg, dr["StampLin"].ToString());
-                    if (sMsg != "") return;
-                }
+                cErpComum.pMarcaIntegradas(dtLinhas, out sMsg);
             }
             catch (Exception ex)
             {
@@ -250,11 +229,6 @@ namespace Eticadata19
                 default:
                     return sValor;
             }
-        }
-
-        private static double pNumero(object oValor)
-        {
-            return oValor == DBNull.Value ? 0 : Convert.ToDouble(oValor, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using System.Globalization;
+using ErpComum;
 using ErpStubCore;
 using KappsUtils;
 #if V10
@@ -115,14 +115,9 @@ namespace Primavera9
                 foreach (DataRow drCab in dtCab.Rows)
                 {
                     cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = dtTipo.Rows.Count > 0 ? dtTipo.Rows[0][0].ToString() : "", Serie = cAppUtils.sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
-                    foreach (DataRow dr in dtLin.Rows)
-                    {
-                        oDoc.Linhas.Add(new cLinha { Artigo = dr["Ref"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["SerialNumber"].ToString(), Validade = dr["Validade"].ToString(), Quantidade = pNumero(dr["Qty"]) });
-                    }
+                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
                     if (!cMotorPrimavera.Motor.Grava(oDoc, out sMsg)) return;
-
-                    // Count type 1 lines hang on the header's CabKey, the others on its Stamp.
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
                     if (sMsg != "") return;
                 }
             }
@@ -165,23 +160,15 @@ namespace Primavera9
 
                 foreach (DataRow dr in dtLinhas.Rows)
                 {
-                    cLinha oLinha = new cLinha { Artigo = dr["Ref"].ToString(), Descricao = dr["Description"].ToString(), Quantidade = pNumero(dr["Qty"]), Unidade = dr["QtyUM"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), ArmazemOrigem = dr["WarehouseOut"].ToString(), LocalizacaoOrigem = dr["LocationOut"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["Serial"].ToString(), Validade = dr["Validade"].ToString(), Preco = pNumero(dr["UnitPrice"]) };
-                    if (dr["StampBi"].ToString() != "")
-                    {
-                        oLinha.DocOrigem = dr["StampBo"].ToString();
-                        oLinha.LinhaOrigem = dr["StampBi"].ToString();
-                    }
+                    cLinha oLinha = cErpComum.pLinha(dr, true);
                     pCamposUtil(oLinha.CamposUtil, dr, "LinUserField", aLinFields);
                     oDoc.Linhas.Add(oLinha);
                 }
 
                 if (!cMotorPrimavera.Motor.Grava(oDoc, out sMsg)) return;
 
-                foreach (DataRow dr in dtLinhas.Rows)
-                {
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_DossierLin SET Integrada = 'S' WHERE StampLin = ?", out sMsg, dr["StampLin"].ToString());
-                    if (sMsg != "") return;
-                }
+                cErpComum.pMarcaIntegradas(dtLinhas, out sMsg);
+                if (sMsg != "") return;
 
                 // After a posting the document is printed at the company's main branch, "000".
                 if (cAppUtils.iImprimeDocumento == 1)
@@ -206,11 +193,6 @@ namespace Primavera9
             {
                 if (aNomes[i] != "") dCampos[aNomes[i]] = dr[sPrefixo + (i + 1)];
             }
-        }
-
-        private static double pNumero(object oValor)
-        {
-            return oValor == DBNull.Value ? 0 : Convert.ToDouble(oValor, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Globalization;
+using ErpComum;
 using ErpStubCore;
 using KappsUtils;
 using Sage100cApi;
@@ -105,12 +106,7 @@ namespace Sage100c
 
                 foreach (DataRow dr in dtLinhas.Rows)
                 {
-                    cLinha oLinha = new cLinha { Artigo = dr["Ref"].ToString(), Descricao = dr["Description"].ToString(), Quantidade = pNumero(dr["Qty"]), Unidade = dr["QtyUM"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), ArmazemOrigem = dr["WarehouseOut"].ToString(), LocalizacaoOrigem = dr["LocationOut"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["Serial"].ToString(), Validade = dr["Validade"].ToString(), Preco = pNumero(dr["UnitPrice"]) };
-                    if (dr["StampBi"].ToString() != "")
-                    {
-                        oLinha.DocOrigem = dr["StampBo"].ToString();
-                        oLinha.LinhaOrigem = dr["StampBi"].ToString();
-                    }
+                    cLinha oLinha = cErpComum.pLinha(dr, true);
                     for (int i = 3; i < 6; i++)
                     {
                         if (aCampos[i] != "") oLinha.CamposUtil[aCampos[i]] = dr["LinUserField" + (i - 2)];
@@ -120,11 +116,7 @@ namespace Sage100c
 
                 if (!cMotorSage100c.Motor.Grava(oDoc, out sMsg)) return;
 
-                foreach (DataRow dr in dtLinhas.Rows)
-                {
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_DossierLin SET Integrada = 'S' WHERE StampLin = ?", out sMsg, dr["StampLin"].ToString());
-                    if (sMsg != "") return;
-                }
+                cErpComum.pMarcaIntegradas(dtLinhas, out sMsg);
             }
             catch (Exception ex)
             {
@@ -146,14 +138,9 @@ namespace Sage100c
                     oDoc.Cabecalho["Setor"] = sSetor;
                     oDoc.Cabecalho["Moeda"] = sMoeda;
                     oDoc.Cabecalho["RegimeIva"] = sRegimeIva;
-                    foreach (DataRow dr in dtLin.Rows)
-                    {
-                        oDoc.Linhas.Add(new cLinha { Artigo = dr["Ref"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["SerialNumber"].ToString(), Validade = dr["Validade"].ToString(), Quantidade = pNumero(dr["Qty"]) });
-                    }
+                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
                     if (!cMotorSage100c.Motor.Grava(oDoc, out sMsg)) return;
-
-                    // Count type 1 lines hang on the header's CabKey, the others on its Stamp.
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
                     if (sMsg != "") return;
                 }
             }
@@ -161,11 +148,6 @@ namespace Sage100c
             {
                 sMsg = ex.Message;
             }
-        }
-
-        private static double pNumero(object oValor)
-        {
-            return oValor == DBNull.Value ? 0 : Convert.ToDouble(oValor, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
-using System.Globalization;
 using System.Linq;
+using ErpComum;
 using ErpStubCore;
 using KappsUtils;
 using Sage50cApi;
@@ -78,14 +78,9 @@ namespace Sage50c
                 {
                     cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = sTipoDoc, Serie = sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
                     oDoc.Cabecalho["Moeda"] = sMoeda;
-                    foreach (DataRow dr in dtLin.Rows)
-                    {
-                        oDoc.Linhas.Add(new cLinha { Artigo = dr["Ref"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["SerialNumber"].ToString(), Validade = dr["Validade"].ToString(), Quantidade = pNumero(dr["Qty"]) });
-                    }
+                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
                     if (!cMotorSage50c.Motor.Grava(oDoc, out sMsg)) return;
-
-                    // Count type 1 lines hang on the header's CabKey, the others on its Stamp.
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
                     if (sMsg != "") return;
                 }
             }
@@ -119,34 +114,19 @@ namespace Sage50c
 
                 foreach (DataRow dr in dtLinhas.Rows)
                 {
-                    cLinha oLinha = new cLinha { Artigo = dr["Ref"].ToString(), Descricao = dr["Description"].ToString(), Quantidade = pNumero(dr["Qty"]), Unidade = dr["QtyUM"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), ArmazemOrigem = dr["WarehouseOut"].ToString(), LocalizacaoOrigem = dr["LocationOut"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["Serial"].ToString(), Validade = dr["Validade"].ToString(), Preco = pNumero(dr["UnitPrice"]) };
-                    if (dr["StampBi"].ToString() != "")
-                    {
-                        oLinha.DocOrigem = dr["StampBo"].ToString();
-                        oLinha.LinhaOrigem = dr["StampBi"].ToString();
-                    }
-                    oDoc.Linhas.Add(oLinha);
+                    oDoc.Linhas.Add(cErpComum.pLinha(dr, true));
                 }
 
                 if (!cMotorSage50c.Motor.Grava(oDoc, out sMsg)) return false;
 
-                foreach (DataRow dr in dtLinhas.Rows)
-                {
-                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_DossierLin SET Integrada = 'S' WHERE StampLin = ?", out sMsg, dr["StampLin"].ToString());
-                    if (sMsg != "") return false;
-                }
-                return true;
+                cErpComum.pMarcaIntegradas(dtLinhas, out sMsg);
+                return sMsg == "";
             }
             catch (Exception ex)
             {
                 sMsg = ex.Message;
                 return false;
             }
-        }
-
-        private static double pNumero(object oValor)
-        {
-            return oValor == DBNull.Value ? 0 : Convert.ToDouble(oValor, CultureInfo.InvariantCulture);
         }
     }
 }

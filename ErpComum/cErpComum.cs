@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using ErpStubCore;
+using KappsUtils;
+
+namespace ErpComum
+{
+    /// <summary>
+    /// What the API adapters (Primavera V9/V10, Eticadata 19, Sage 100c, Sage 50c) do alike, linked
+    /// into each of them: API lines from the lines MainWindow reads, and marking what was posted.
+    /// </summary>
+    internal static class cErpComum
+    {
+        /// <summary>
+        /// One API line a picked line. A line with a StampBi is linked to that line of source
+        /// document StampBo when bLigaOrigem; WarehouseOut/LocationOut are where a transfer leaves.
+        /// </summary>
+        public static cLinha pLinha(DataRow dr, bool bLigaOrigem)
+        {
+            cLinha oLinha = new cLinha { Artigo = dr["Ref"].ToString(), Descricao = dr["Description"].ToString(), Quantidade = pNumero(dr["Qty"]), Unidade = dr["QtyUM"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), ArmazemOrigem = dr["WarehouseOut"].ToString(), LocalizacaoOrigem = dr["LocationOut"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["Serial"].ToString(), Validade = dr["Validade"].ToString(), Preco = pNumero(dr["UnitPrice"]) };
+            if (bLigaOrigem && dr["StampBi"].ToString() != "")
+            {
+                oLinha.DocOrigem = dr["StampBo"].ToString();
+                oLinha.LinhaOrigem = dr["StampBi"].ToString();
+            }
+            return oLinha;
+        }
+
+        public static List<cLinha> pLinhasContagem(DataTable dtLin)
+        {
+            List<cLinha> lLinhas = new List<cLinha>();
+            foreach (DataRow dr in dtLin.Rows)
+            {
+                lLinhas.Add(new cLinha { Artigo = dr["Ref"].ToString(), Armazem = dr["Warehouse"].ToString(), Localizacao = dr["Location"].ToString(), Lote = dr["Lot"].ToString(), NumSerie = dr["SerialNumber"].ToString(), Validade = dr["Validade"].ToString(), Quantidade = pNumero(dr["Qty"]) });
+            }
+            return lLinhas;
+        }
+
+        public static void pMarcaIntegradas(DataTable dtLinhas, out string sMsg)
+        {
+            sMsg = "";
+            foreach (DataRow dr in dtLinhas.Rows)
+            {
+                cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_DossierLin SET Integrada = 'S' WHERE StampLin = ?", out sMsg, dr["StampLin"].ToString());
+                if (sMsg != "") return;
+            }
+        }
+
+        /// <summary>
+        /// Marks a posted count's lines synchronised: count type 1 lines hang on the header's
+        /// CabKey, the others on its Stamp.
+        /// </summary>
+        public static void pMarcaContagem(DataRow drCab, int iTipoContagem, out string sMsg)
+        {
+            cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+        }
+
+        public static double pNumero(object oValor)
+        {
+            return oValor == DBNull.Value ? 0 : Convert.ToDouble(oValor, CultureInfo.InvariantCulture);
+        }
+    }
+}
