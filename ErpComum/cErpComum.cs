@@ -28,6 +28,17 @@ namespace ErpComum
             return oLinha;
         }
 
+        /// <summary>
+        /// A sales (V) or purchase (C) type: letter C or F, with orders apart from the rest.
+        /// </summary>
+        public static void pTipoComercial(cTipoDoc oTipo, out string sCFType, out bool bVendas, out bool bEncomendas, out bool bCompras)
+        {
+            sCFType = oTipo.Modulo == "V" ? "C" : "F";
+            bEncomendas = oTipo.Encomenda;
+            bVendas = sCFType == "C" && !oTipo.Encomenda;
+            bCompras = sCFType == "F" && !oTipo.Encomenda;
+        }
+
         public static List<cLinha> pLinhasContagem(DataTable dtLin)
         {
             List<cLinha> lLinhas = new List<cLinha>();

@@ -43,14 +43,8 @@ namespace Eticadata19
             switch (oTipo == null ? "" : oTipo.Modulo)
             {
                 case "V":
-                    sCFType = "C";
-                    bEncomendas = oTipo.Encomenda;
-                    bVendas = !oTipo.Encomenda;
-                    break;
                 case "C":
-                    sCFType = "F";
-                    bEncomendas = oTipo.Encomenda;
-                    bCompras = !oTipo.Encomenda;
+                    cErpComum.pTipoComercial(oTipo, out sCFType, out bVendas, out bEncomendas, out bCompras);
                     break;
                 case "S":
                 case "T":

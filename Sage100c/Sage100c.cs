@@ -48,14 +48,8 @@ namespace Sage100c
             switch (oTipo == null ? "" : oTipo.Modulo)
             {
                 case "V":
-                    sCFType = "C";
-                    bEncomendas = oTipo.Encomenda;
-                    bVendas = !oTipo.Encomenda;
-                    break;
                 case "C":
-                    sCFType = "F";
-                    bEncomendas = oTipo.Encomenda;
-                    bCompras = !oTipo.Encomenda;
+                    cErpComum.pTipoComercial(oTipo, out sCFType, out bVendas, out bEncomendas, out bCompras);
                     break;
                 case "S":
                 case "T":
