@@ -60,12 +60,28 @@ namespace ErpComum
         }
 
         /// <summary>
-        /// Marks a posted count's lines synchronised: count type 1 lines hang on the header's
-        /// CabKey, the others on its Stamp.
+        /// Posts one count document a header row, of type sTipoDoc in series sSerie with the header
+        /// values given, then marks the count's lines synchronised: count type 1 lines hang on the
+        /// header's CabKey, the others on its Stamp.
         /// </summary>
-        public static void pMarcaContagem(DataRow drCab, int iTipoContagem, out string sMsg)
+        public static void pInventario(cMotorErp oMotor, DataTable dtCab, DataTable dtLin, string sTipoDoc, string sSerie, Dictionary<string, string> dCabecalho, int iTipoContagem, ref string sMsg)
         {
-            cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+            try
+            {
+                foreach (DataRow drCab in dtCab.Rows)
+                {
+                    cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = sTipoDoc, Serie = sSerie, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString(), Cabecalho = new Dictionary<string, string>(dCabecalho) };
+                    oDoc.Linhas.AddRange(pLinhasContagem(dtLin));
+                    if (!oMotor.Grava(oDoc, out sMsg)) return;
+
+                    cDatabase.ERP_RunQryWithParams("UPDATE u_Kapps_StockLines SET Syncr = 'S' WHERE " + (iTipoContagem == 1 ? "OrigStampHeader" : "InternalStampDoc") + " = ? AND Syncr <> 'S'", out sMsg, drCab[iTipoContagem == 1 ? "CabKey" : "Stamp"].ToString());
+                    if (sMsg != "") return;
+                }
+            }
+            catch (Exception ex)
+            {
+                sMsg = ex.Message;
+            }
         }
 
         public static double pNumero(object oValor)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using ErpComum;
@@ -116,22 +117,7 @@ namespace Eticadata19
         /// </summary>
         public static void pInventario(DataTable dtCab, DataTable dtLin, string sTipoDoc, int iTipoContagem, ref string sMsg)
         {
-            try
-            {
-                foreach (DataRow drCab in dtCab.Rows)
-                {
-                    cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = sTipoDoc, Serie = cAppUtils.sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
-                    oDoc.Cabecalho["Exercicio"] = cAppUtils.CODEXER;
-                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
-                    if (!cMotorEticadata.Motor.Grava(oDoc, out sMsg)) return;
-                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
-                    if (sMsg != "") return;
-                }
-            }
-            catch (Exception ex)
-            {
-                sMsg = ex.Message;
-            }
+            cErpComum.pInventario(cMotorEticadata.Motor, dtCab, dtLin, sTipoDoc, cAppUtils.sSeccao, new Dictionary<string, string> { { "Exercicio", cAppUtils.CODEXER } }, iTipoContagem, ref sMsg);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using ErpComum;
 using ErpStubCore;
@@ -101,24 +102,10 @@ namespace Primavera9
         /// </summary>
         public static void pInventario(DataTable dtCab, DataTable dtLin, int iTipoContagem, ref string sMsg)
         {
-            try
-            {
-                DataTable dtTipo = cDatabase.ERP_RunQryWithParams("SELECT ParameterValue FROM u_Kapps_Parameters WHERE ParameterID = 'TIPO_DOC_CONTAGENS' AND ParameterType = 'USR' AND ParameterGroup = ? AND APPCODE = 'SYT'", out sMsg, cAppUtils.sUserIntegracao);
-                if (sMsg != "") return;
+            DataTable dtTipo = cDatabase.ERP_RunQryWithParams("SELECT ParameterValue FROM u_Kapps_Parameters WHERE ParameterID = 'TIPO_DOC_CONTAGENS' AND ParameterType = 'USR' AND ParameterGroup = ? AND APPCODE = 'SYT'", out sMsg, cAppUtils.sUserIntegracao);
+            if (sMsg != "") return;
 
-                foreach (DataRow drCab in dtCab.Rows)
-                {
-                    cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = dtTipo.Rows.Count > 0 ? dtTipo.Rows[0][0].ToString() : "", Serie = cAppUtils.sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
-                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
-                    if (!cMotorPrimavera.Motor.Grava(oDoc, out sMsg)) return;
-                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
-                    if (sMsg != "") return;
-                }
-            }
-            catch (Exception ex)
-            {
-                sMsg = ex.Message;
-            }
+            cErpComum.pInventario(cMotorPrimavera.Motor, dtCab, dtLin, dtTipo.Rows.Count > 0 ? dtTipo.Rows[0][0].ToString() : "", cAppUtils.sSeccao, new Dictionary<string, string>(), iTipoContagem, ref sMsg);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using ErpComum;
@@ -124,24 +125,7 @@ namespace Sage100c
         /// </summary>
         public static void pInventario(DataTable dtCab, DataTable dtLin, string sSetor, string sMoeda, string sTipoDoc, string sRegimeIva, int iTipoContagem, ref string sMsg)
         {
-            try
-            {
-                foreach (DataRow drCab in dtCab.Rows)
-                {
-                    cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = sTipoDoc, Serie = cAppUtils.sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
-                    oDoc.Cabecalho["Setor"] = sSetor;
-                    oDoc.Cabecalho["Moeda"] = sMoeda;
-                    oDoc.Cabecalho["RegimeIva"] = sRegimeIva;
-                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
-                    if (!cMotorSage100c.Motor.Grava(oDoc, out sMsg)) return;
-                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
-                    if (sMsg != "") return;
-                }
-            }
-            catch (Exception ex)
-            {
-                sMsg = ex.Message;
-            }
+            cErpComum.pInventario(cMotorSage100c.Motor, dtCab, dtLin, sTipoDoc, cAppUtils.sSeccao, new Dictionary<string, string> { { "Setor", sSetor }, { "Moeda", sMoeda }, { "RegimeIva", sRegimeIva } }, iTipoContagem, ref sMsg);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using ErpComum;
@@ -72,22 +73,7 @@ namespace Sage50c
         /// </summary>
         public static void pInventario(DataTable dtCab, DataTable dtLin, string sTipoDoc, string sMoeda, string sSeccao, int iTipoContagem, ref string sMsg)
         {
-            try
-            {
-                foreach (DataRow drCab in dtCab.Rows)
-                {
-                    cDocumento oDoc = new cDocumento { Modulo = "S", Tipo = sTipoDoc, Serie = sSeccao, Armazem = drCab["Warehouse"].ToString(), Data = drCab["DocDate"].ToString() };
-                    oDoc.Cabecalho["Moeda"] = sMoeda;
-                    oDoc.Linhas.AddRange(cErpComum.pLinhasContagem(dtLin));
-                    if (!cMotorSage50c.Motor.Grava(oDoc, out sMsg)) return;
-                    cErpComum.pMarcaContagem(drCab, iTipoContagem, out sMsg);
-                    if (sMsg != "") return;
-                }
-            }
-            catch (Exception ex)
-            {
-                sMsg = ex.Message;
-            }
+            cErpComum.pInventario(cMotorSage50c.Motor, dtCab, dtLin, sTipoDoc, sSeccao, new Dictionary<string, string> { { "Moeda", sMoeda } }, iTipoContagem, ref sMsg);
         }
 
         /// <summary>
