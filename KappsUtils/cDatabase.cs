@@ -75,8 +75,9 @@ namespace KappsUtils
 
                 using (DbCommand oComando = oLigacao.CreateCommand())
                 {
-                    // ODBC binds ? by position; SQL Server needs named parameters in their place.
-                    if (oLigacao is SqlConnection)
+                    // ODBC binds ? by position; SQL Server needs named parameters in their place, but only
+                    // when values are given: a statement without values runs exactly as written.
+                    if (oLigacao is SqlConnection && aValores.Length > 0)
                     {
                         string[] aPartes = sSQL.Split('?');
                         sSQL = aPartes[0];
