@@ -3,7 +3,10 @@
 // The real ERPs are host programs that cannot be had here. Written from the adapters' calls only:
 // it keeps the companies that can be opened, the document type definitions, the documents it
 // accepts (numbered per type and series) and the print requests, so tests can read them back.
+// The companies and types an administrator would define in the ERP come from ErpStubCore.ini.
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace ErpStubCore
@@ -75,6 +78,35 @@ namespace ErpStubCore
         public readonly List<cDocumento> Documentos = new List<cDocumento>();
         public readonly List<cImpressao> Impressoes = new List<cImpressao>();
         public string EmpresaAberta = "";
+
+        /// <summary>
+        /// Reads the companies and document types from ErpStubCore.ini beside the program (KEY=VALUE
+        /// lines): EMPRESAS=code,code,... and a line a type, TIPODOC_code=module,order (1/0),entity
+        /// type,origin. A missing file leaves the stand-in empty.
+        /// </summary>
+        public cMotorErp()
+        {
+            string sFicheiro = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ErpStubCore.ini");
+            if (!File.Exists(sFicheiro)) return;
+
+            foreach (string sLinha in File.ReadAllLines(sFicheiro))
+            {
+                int iIgual = sLinha.IndexOf('=');
+                if (iIgual <= 0) continue;
+                string sChave = sLinha.Substring(0, iIgual).Trim();
+                string[] aValores = (sLinha.Substring(iIgual + 1) + ",,,").Split(',').Select(s => s.Trim()).ToArray();
+
+                if (sChave == "EMPRESAS")
+                    Empresas.AddRange(aValores.Where(s => s != ""));
+                else if (sChave.StartsWith("TIPODOC_"))
+                {
+                    int iOrigem;
+                    int.TryParse(aValores[3], out iOrigem);
+                    string sCodigo = sChave.Substring(8);
+                    TiposDoc[sCodigo] = new cTipoDoc { Codigo = sCodigo, Modulo = aValores[0], Encomenda = aValores[1] == "1", TipoEntidade = aValores[2], Origem = iOrigem };
+                }
+            }
+        }
 
         public bool AbreEmpresa(string sEmpresa, out string sErro)
         {
