@@ -264,8 +264,10 @@ namespace Driver_GALDERO_V30
 
                     // The ERP client assemblies are loaded from the configured API path, so the
                     // resolve handlers must be attached before the first call into an ERP module.
-                    // Each call attaches them again, so later runs add duplicate handlers.
+                    // Any earlier copies are detached first, so each handler is attached once.
                     AppDomain currentDomain = AppDomain.CurrentDomain;
+                    currentDomain.AssemblyResolve -= new ResolveEventHandler(currentDomain_AssemblyResolve);
+                    currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
                     currentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
                     currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
 
@@ -320,6 +322,8 @@ namespace Driver_GALDERO_V30
             int iTipoContagem = cConversions.sysStringToInt(cAppUtils.sTipoContagem);
 
             AppDomain currentDomain = AppDomain.CurrentDomain;
+            currentDomain.AssemblyResolve -= new ResolveEventHandler(currentDomain_AssemblyResolve);
+            currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
             currentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
             currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
 
@@ -457,8 +461,7 @@ namespace Driver_GALDERO_V30
                             {
                                 // Eticadata count. Type 2 posts the lines directly; type 1 posts
                                 // each count number already recorded in the ERP for the source
-                                // document. The API is released only on success, because every
-                                // error path throws before pDisposeAPI.
+                                // document. On error the API is released in the catch below.
                                 case 8: //Eticadata
                                     iErrorLevel = 0;
 
@@ -1018,10 +1021,9 @@ namespace Driver_GALDERO_V30
                                 break;
                             default:
                                 
-                                // ERP holds the index as text while ERPType.ToString() gives the
-                                // enum member's name, so this comparison only matches if ERP holds
-                                // that name.
-                                if (KappsUtils.cAppUtils.ERP == KappsUtils.cAppUtils.ERPType.Mastersaf.ToString())
+                                // ERP holds the index as text, so it is compared with Mastersaf's
+                                // index in text form.
+                                if (KappsUtils.cAppUtils.ERP == ((int)KappsUtils.cAppUtils.ERPType.Mastersaf).ToString())
                                 {
                                     sSQL += "ORDER BY StampBo, MovDate,MovTime";
                                 } else sSQL += "ORDER BY StampBo, StampLin";
@@ -1072,8 +1074,8 @@ namespace Driver_GALDERO_V30
                                         KappsUtils.cAppUtils.AddLog("A verificar o tipo de documento a integrar", "", 9, ref sLogError, true, false, false);
                                         // The document type returned by Eticadata decides the
                                         // posting path: C customer, F supplier, S stock. Anything
-                                        // else raises level 11 after the API was initialised, and
-                                        // that path never disposes it.
+                                        // else raises level 11 after the API was initialised; the
+                                        // catch below releases it.
                                         Eticadata19.Eticadata19.pTipoDocIntegrar(KappsUtils.cAppUtils.sTipoDoc, out KappsUtils.cAppUtils.sCFType, out KappsUtils.cAppUtils.bVendas, out KappsUtils.cAppUtils.bEncomendas, out KappsUtils.cAppUtils.bCompras, out KappsUtils.cAppUtils.bStock, out sMsg);
 
                                         bool bIsAvulso = false;
@@ -1196,7 +1198,7 @@ namespace Driver_GALDERO_V30
                                         }
 
                                         // Reached only when no exception was thrown; on error the
-                                        // Eticadata API stays initialised until the process exits.
+                                        // catch below releases the Eticadata API.
                                         Eticadata19.Eticadata19.pDisposeAPI();
                                     }
                                     else
@@ -1900,6 +1902,16 @@ namespace Driver_GALDERO_V30
                     KappsUtils.cAppUtils.AddLog("Erro de Integração", sMsg, 1, ref sLogError, false, false, false);
                 }
 
+                // The API this run may have opened is released, so a later run can open it again.
+                switch (cConversions.sysStringToInt(KappsUtils.cAppUtils.ERP))
+                {
+                    case 2: Primavera9.Primavera9.pDisposeAPI(); break;
+                    case 3: Sage100c.Sage100c.pDisposeAPI(); break;
+                    case 5: Sage50c.Sage50c.pDisposeAPI(); break;
+                    case 6: Primavera10.Primavera10.pDisposeAPI(); break;
+                    case 8: Eticadata19.Eticadata19.pDisposeAPI(); break;
+                }
+
                 if (bAuto)
                     pEndProcess(iErrorLevel);
                 else
@@ -2076,6 +2088,8 @@ namespace Driver_GALDERO_V30
         private void TestERPBtn_Click(object sender, RoutedEventArgs e)
         {
             AppDomain currentDomain = AppDomain.CurrentDomain;
+            currentDomain.AssemblyResolve -= new ResolveEventHandler(currentDomain_AssemblyResolve);
+            currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
             currentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
             currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
 
@@ -2353,6 +2367,8 @@ namespace Driver_GALDERO_V30
             string sMsg = "";
 
             AppDomain currentDomain = AppDomain.CurrentDomain;
+            currentDomain.AssemblyResolve -= new ResolveEventHandler(currentDomain_AssemblyResolve);
+            currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
             currentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
             currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
 
@@ -2550,7 +2566,7 @@ namespace Driver_GALDERO_V30
 
         /// <summary>
         /// Saves the form through the ini file. The settings are reloaded even after a failed save,
-        /// so memory matches what is on disk. Failures are only logged; the user sees no message.
+        /// so memory matches what is on disk. Failures are logged and shown to the user.
         /// </summary>
         private void SaveBtn_Click(object sender, RoutedEventArgs e)
         {
@@ -2563,6 +2579,7 @@ namespace Driver_GALDERO_V30
             } catch (Exception pE)
             {
                 cAppUtils.pWriteLog("Erro ao gravar as configurações: " + pE.Message);
+                cUtils.ShowWarning("Erro ao gravar as configurações: " + pE.Message, "App Logistica");
             } finally
             {
                 cAppUtils.pLoadIni();
