@@ -170,10 +170,10 @@ namespace Driver_GALDERO_V30
                 pConnectAndLoadConfigurations();
 
                 
-                // An empty ERP setting defaults to index 7, the "Nenhum" entry in ERPCB, so
+                // An empty ERP setting defaults to Disabled, the "Nenhum" entry in ERPCB, so
                 // int.Parse below always gets a number. Setting SelectedIndex also fires
                 // ERPCB_SelectionChanged, which shows or hides the fields for that ERP.
-                if (cAppUtils.ERP == "") cAppUtils.ERP = "7";
+                if (cAppUtils.ERP == "") cAppUtils.ERP = ((int)cAppUtils.ERPType.Disabled).ToString();
                 ERPCB.SelectedIndex = int.Parse(cAppUtils.ERP);
 
                 // A non-empty ODBC name takes precedence; the server field is shown only when no
@@ -271,14 +271,14 @@ namespace Driver_GALDERO_V30
                     currentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
                     currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolvePRI);
 
-                    // Only Primavera V9 (2) and V10 (6) support printing; other ERP values do
+                    // Only Primavera V9 and V10 support printing; other ERP values do
                     // nothing and still exit with 0.
                     switch (int.Parse(cAppUtils.ERP))
                     {
-                        case 2:
+                        case (int)cAppUtils.ERPType.Primavera:
                             Primavera9.Primavera9.Imprime(sDocTipo, sInternalStamp, iTipoDoc, sFecha, iSeccao, sModulo, ref sMsg);
                             break;
-                        case 6:
+                        case (int)cAppUtils.ERPType.Primavera10:
                             Primavera10.Primavera10.Imprime(sDocTipo, sInternalStamp, iTipoDoc, sFecha, iSeccao, sModulo, ref sMsg);
                             break;
                     }
@@ -362,11 +362,11 @@ namespace Driver_GALDERO_V30
 
                         sSQLLin = "SELECT Ref, Description, Warehouse, Location, Qty, Lot, Validade, ProductionDate, SerialNumber, MovDate FROM u_Kapps_StockLines WITH(NOLOCK) WHERE " + sCampo2 + " = '" + pSqlText(KappsUtils.cAppUtils.sInternalStamp) + "' and Syncr<>'S'";
 
-                        // For Eticadata (8) and Primavera V9 (2), identical lines are summed into
+                        // For Eticadata and Primavera V9, identical lines are summed into
                         // one row per article, location, lot, dates and serial. Each row carries
                         // the latest MovDate of its group through the correlated TOP 1 subquery.
                         // There is no space between the Syncr test and GROUP BY.
-                        if (int.Parse(KappsUtils.cAppUtils.ERP) == 8 || int.Parse(KappsUtils.cAppUtils.ERP) == 2)
+                        if (int.Parse(KappsUtils.cAppUtils.ERP) == (int)cAppUtils.ERPType.Eticadata || int.Parse(KappsUtils.cAppUtils.ERP) == (int)cAppUtils.ERPType.Primavera)
                         {
                             sSQLLin = "SELECT lin.Ref, lin.Description, lin.Warehouse, lin.Location, SUM(Qty) as Qty, lin.Lot, lin.Validade, lin.ProductionDate, lin.SerialNumber";
                             sSQLLin += ", (SELECT TOP 1 MovDate FROM u_Kapps_StockLines temp WHERE temp." + sCampo2 + " = '" + pSqlText(KappsUtils.cAppUtils.sInternalStamp) + "' and temp.Syncr<>'S' ";
@@ -391,7 +391,7 @@ namespace Driver_GALDERO_V30
                         {
                             // Eticadata reads its lines later and only for count type 2; count
                             // type 1 goes through assisted counts instead.
-                            if (int.Parse(KappsUtils.cAppUtils.ERP) != 8)
+                            if (int.Parse(KappsUtils.cAppUtils.ERP) != (int)cAppUtils.ERPType.Eticadata)
                             {
                                 KappsUtils.cAppUtils.dtkLinInventarios = KappsUtils.cDatabase.ERP_RunQryWithResult(sSQLLin, out sMsg);
                                 if (sMsg != "")
@@ -462,7 +462,7 @@ namespace Driver_GALDERO_V30
                                 // Eticadata count. Type 2 posts the lines directly; type 1 posts
                                 // each count number already recorded in the ERP for the source
                                 // document. On error the API is released in the catch below.
-                                case 8: //Eticadata
+                                case (int)cAppUtils.ERPType.Eticadata:
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 9, ref sLogError, true, false, false);
@@ -585,8 +585,8 @@ namespace Driver_GALDERO_V30
                                     }
                                     break;
                                 // Primavera V9 count. The lines were read earlier already grouped
-                                // by the query built for ERP 2.
-                                case 2: //PRI
+                                // by the query built for Primavera V9.
+                                case (int)cAppUtils.ERPType.Primavera:
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 4, ref sLogError, true, false, false);
@@ -619,7 +619,7 @@ namespace Driver_GALDERO_V30
 
                                 // Sage 100c count; it also needs the sector, currency and VAT
                                 // regime read from the user parameters above.
-                                case 3: //Sage100C
+                                case (int)cAppUtils.ERPType.Sage100C:
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 5, ref sLogError, true, false, false);
@@ -655,7 +655,7 @@ namespace Driver_GALDERO_V30
                                     break;
 
                                 // Sendys is called without an API init or dispose step.
-                                case 4: //Sendys
+                                case (int)cAppUtils.ERPType.Sendys:
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A iniciar a integração" + " - " +  KappsUtils.cAppUtils.sCFType.ToUpper(), "", 6, ref sLogError, true, false, false);
@@ -675,7 +675,7 @@ namespace Driver_GALDERO_V30
                                         MSSDUtils.cUtils.ShowInfo("Integração concluída com sucesso!", "Integração");
                                     break;
 
-                                case 5: //Sage50
+                                case (int)cAppUtils.ERPType.Sage50C:
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 7, ref sLogError, true, false, false);
@@ -707,7 +707,7 @@ namespace Driver_GALDERO_V30
                                         MSSDUtils.cUtils.ShowInfo("Integração concluída com sucesso!", "Integração");
                                     break;
 
-                                case 6: //PRIV10
+                                case (int)cAppUtils.ERPType.Primavera10:
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 8, ref sLogError, true, false, false);
@@ -1051,7 +1051,7 @@ namespace Driver_GALDERO_V30
                                 // Eticadata identifies line user fields by index, not name, so
                                 // each configured name must parse as a short. Failure stops the
                                 // run with level 15 before the API is initialised.
-                                case 8://ETICADATA  19.0 
+                                case (int)cAppUtils.ERPType.Eticadata:
 
                                     iErrorLevel = 0;
 
@@ -1212,7 +1212,7 @@ namespace Driver_GALDERO_V30
                                     else
                                         MSSDUtils.cUtils.ShowInfo("Integração concluída com sucesso!", "Integração");
                                     break;
-                                case 2: //PRI
+                                case (int)cAppUtils.ERPType.Primavera:
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 4, ref sLogError, true, false, false);
@@ -1342,7 +1342,7 @@ namespace Driver_GALDERO_V30
                                         MSSDUtils.cUtils.ShowInfo("Integração concluída com sucesso!", "Integração");
                                     break;
 
-                                case 3://SAGE100C
+                                case (int)cAppUtils.ERPType.Sage100C:
 
                                     iErrorLevel = 0;
 
@@ -1484,7 +1484,7 @@ namespace Driver_GALDERO_V30
                                         MSSDUtils.cUtils.ShowInfo("Integração concluída com sucesso!", "Integração");
                                     break;
 
-                                case 4: //SENDYS
+                                case (int)cAppUtils.ERPType.Sendys:
                                     iErrorLevel = 0;
 
                                     string sSetorAtividadeS = "";
@@ -1610,7 +1610,7 @@ namespace Driver_GALDERO_V30
                                         MSSDUtils.cUtils.ShowInfo("Integração concluída com sucesso!", "Integração");
                                     break;
 
-                                case 5: //SAGE50 
+                                case (int)cAppUtils.ERPType.Sage50C:
 
                                     iErrorLevel = 0;
 
@@ -1733,7 +1733,7 @@ namespace Driver_GALDERO_V30
                                     else
                                         MSSDUtils.cUtils.ShowInfo("Integração concluída com sucesso!", "Integração");
                                     break;
-                                case 6://PRI10 
+                                case (int)cAppUtils.ERPType.Primavera10:
 
                                     iErrorLevel = 0;
 
@@ -1905,11 +1905,11 @@ namespace Driver_GALDERO_V30
                 // The API this run may have opened is released, so a later run can open it again.
                 switch (cConversions.sysStringToInt(KappsUtils.cAppUtils.ERP))
                 {
-                    case 2: Primavera9.Primavera9.pDisposeAPI(); break;
-                    case 3: Sage100c.Sage100c.pDisposeAPI(); break;
-                    case 5: Sage50c.Sage50c.pDisposeAPI(); break;
-                    case 6: Primavera10.Primavera10.pDisposeAPI(); break;
-                    case 8: Eticadata19.Eticadata19.pDisposeAPI(); break;
+                    case (int)cAppUtils.ERPType.Primavera: Primavera9.Primavera9.pDisposeAPI(); break;
+                    case (int)cAppUtils.ERPType.Sage100C: Sage100c.Sage100c.pDisposeAPI(); break;
+                    case (int)cAppUtils.ERPType.Sage50C: Sage50c.Sage50c.pDisposeAPI(); break;
+                    case (int)cAppUtils.ERPType.Primavera10: Primavera10.Primavera10.pDisposeAPI(); break;
+                    case (int)cAppUtils.ERPType.Eticadata: Eticadata19.Eticadata19.pDisposeAPI(); break;
                 }
 
                 if (bAuto)
@@ -2128,7 +2128,7 @@ namespace Driver_GALDERO_V30
 
                 // For the listed ERPs without a known section, the first non-empty SECCAO user
                 // parameter is used. It stays in memory and is not written by this method.
-                if(KappsUtils.cAppUtils.sSeccao == "" && (int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Mastersaf || KappsUtils.cAppUtils.ERP == "0" || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Eticadata || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Primavera10 || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Sage100C || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Sage50C))
+                if(KappsUtils.cAppUtils.sSeccao == "" && (int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Mastersaf || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.PHC || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Eticadata || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Primavera10 || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Sage100C || int.Parse(KappsUtils.cAppUtils.ERP) == (int)KappsUtils.cAppUtils.ERPType.Sage50C))
                 {
                     if (!KappsUtils.cDatabase.ERP_Connect(ref sMsg)) throw new Exception("Erro a ligar à base de dados do ERP");
                     sSQL = "SELECT TOP 1 par.ParameterValue, par.ParameterID FROM u_Kapps_Parameters par WHERE par.ParameterID='SECCAO'";
@@ -2170,7 +2170,7 @@ namespace Driver_GALDERO_V30
             {
                 switch (int.Parse(KappsUtils.cAppUtils.ERP))
                 {
-                    case 2://PRI
+                    case (int)cAppUtils.ERPType.Primavera:
                         if (Primavera9.Primavera9.pInitAPI(out sMsg))
                         {
                             iCheckAPI = 0;
@@ -2182,7 +2182,7 @@ namespace Driver_GALDERO_V30
                             throw new Exception(sMsg);
                         }
                         break;
-                    case 3://Sage 100C
+                    case (int)cAppUtils.ERPType.Sage100C:
 
                         KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 5, ref sLogError, true, false, false);
 
@@ -2202,7 +2202,7 @@ namespace Driver_GALDERO_V30
                             throw new Exception(sMsg);
                         }
                         break;
-                    case 5:
+                    case (int)cAppUtils.ERPType.Sage50C:
                         KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 7, ref sLogError, true, false, false);
 
                         if (Sage50c.Sage50c.pInitAPI(out sMsg))
@@ -2216,7 +2216,7 @@ namespace Driver_GALDERO_V30
                             throw new Exception(sMsg);
                         }
                         break;
-                    case 6://PRI10
+                    case (int)cAppUtils.ERPType.Primavera10:
                         if (Primavera10.Primavera10.pInitAPI(out sMsg))
                         {
                             iCheckAPI = 0;
@@ -2228,7 +2228,7 @@ namespace Driver_GALDERO_V30
                             throw new Exception(sMsg);
                         }
                         break;
-                    case 8:
+                    case (int)cAppUtils.ERPType.Eticadata:
 
                         KappsUtils.cAppUtils.AddLog("A Inicializar a API", "", 9, ref sLogError, true, false, false);
 
@@ -2374,10 +2374,10 @@ namespace Driver_GALDERO_V30
 
             switch (int.Parse(KappsUtils.cAppUtils.ERP))
             {
-                case 2:
+                case (int)cAppUtils.ERPType.Primavera:
                     Primavera9.Primavera9.Imprime(TipoDoc, Serie, NumeroDoc, Filial, Copias, Report, ref sMsg);
                     break;
-                case 6:
+                case (int)cAppUtils.ERPType.Primavera10:
                     Primavera10.Primavera10.Imprime(TipoDoc, Serie, NumeroDoc, Filial, Copias, Report, ref sMsg);
                     break;
             }
@@ -2402,7 +2402,7 @@ namespace Driver_GALDERO_V30
 
         /// <summary>
         /// Resets every field to its default visibility and window size, then shows only what the
-        /// selected ERP needs; index 7 ("Nenhum") hides all connection fields.
+        /// selected ERP needs; Disabled ("Nenhum") hides all connection fields.
         /// </summary>
         private void ERPCB_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
@@ -2453,7 +2453,7 @@ namespace Driver_GALDERO_V30
 
             switch (ERPCB.SelectedIndex)
             {
-                case 7:
+                case (int)cAppUtils.ERPType.Disabled:
 
                     TestERPBtn.Visibility = Visibility.Hidden;
                     ConnectionLB.Visibility = Visibility.Hidden;
@@ -2477,8 +2477,8 @@ namespace Driver_GALDERO_V30
                     PassEticadataTB.Visibility = Visibility.Hidden;
                     break;
 
-                case 1: //Mastersaf
-                case 8: //Eticadata
+                case (int)cAppUtils.ERPType.Mastersaf:
+                case (int)cAppUtils.ERPType.Eticadata:
                     LBPath.Content = "Path API";
                     LBSistema.Content = "BD de Sistema";
                     LBSistema.Visibility = Visibility.Visible;
@@ -2489,8 +2489,8 @@ namespace Driver_GALDERO_V30
                     TBServiceUrl.Visibility = Visibility.Visible;
                     break;
 
-                case 2: //Primavera
-                case 6: //Primavera10
+                case (int)cAppUtils.ERPType.Primavera:
+                case (int)cAppUtils.ERPType.Primavera10:
                     LBPath.Content = "Path Primavera";
                     LBSistema.Content = "Instância";
                     LBSistema.Visibility = Visibility.Visible;
@@ -2504,12 +2504,12 @@ namespace Driver_GALDERO_V30
                     LBPRIVersao.Visibility = Visibility.Visible;
                     break;
 
-                case 3: //Sage100c
+                case (int)cAppUtils.ERPType.Sage100C:
                     LBPath.Content = "Path Sage100c";
                     if ((ERPCB.SelectedIndex == (int)cAppUtils.ERPType.Primavera || ERPCB.SelectedIndex == (int)cAppUtils.ERPType.Primavera10) && TBSistena.Text == "") TBSistena.Text = "DEFAULT";
                     break;
 
-                case 4: //Sendys
+                case (int)cAppUtils.ERPType.Sendys:
                     LBPath.Visibility = Visibility.Hidden;
                     TBPath.Visibility = Visibility.Hidden;
                     APIBtn.Visibility = Visibility.Hidden;
@@ -2522,7 +2522,7 @@ namespace Driver_GALDERO_V30
                     principal.RowDefinitions[3].Height = gl;
                     break;
 
-                case 5: //Sage50C
+                case (int)cAppUtils.ERPType.Sage50C:
                     TBSistena.IsEnabled = false;
                     if ((ERPCB.SelectedIndex == (int)cAppUtils.ERPType.Primavera || ERPCB.SelectedIndex == (int)cAppUtils.ERPType.Primavera10) && TBSistena.Text == "") TBSistena.Text = "DEFAULT";
                     UserEticadataLB.Visibility = Visibility.Hidden;
@@ -2545,7 +2545,7 @@ namespace Driver_GALDERO_V30
         private void ConnectionTypeCB_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
 
-            if (ConnectionTypeCB.SelectedIndex > 0 && ERPCB.SelectedIndex != 7)
+            if (ConnectionTypeCB.SelectedIndex > 0 && ERPCB.SelectedIndex != (int)cAppUtils.ERPType.Disabled)
             {
                 DatabaseLB.Visibility = Visibility.Visible;
                 DatabaseTB.Visibility = Visibility.Visible;
