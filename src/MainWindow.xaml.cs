@@ -254,12 +254,12 @@ namespace Driver_GALDERO_V30
                 // sMsg but do not change the exit code.
                 if (cAppUtils.ImprimeDoc == "/IMPDOC")
                 {
-                    string sDocTipo = cAppUtils.sDocTipo;
-                    string sInternalStamp = cAppUtils.sInternalStamp;
-                    int iTipoDoc = cConversions.sysStringToInt(cAppUtils.sTipoDoc);
-                    string sFecha = cAppUtils.sFecha;
-                    short iSeccao = (short)cConversions.sysStringToInt(cAppUtils.sSeccao);
-                    string sModulo = cAppUtils.sModulo;
+                    string sTipoDoc = cAppUtils.sDocTipo;
+                    string sSerie = cAppUtils.sInternalStamp;
+                    int iNumero = cConversions.sysStringToInt(cAppUtils.sTipoDoc);
+                    string sFilial = cAppUtils.sFecha;
+                    short iCopias = (short)cConversions.sysStringToInt(cAppUtils.sSeccao);
+                    string sReport = cAppUtils.sModulo;
 
 
                     // The ERP client assemblies are loaded from the configured API path, so the
@@ -276,10 +276,10 @@ namespace Driver_GALDERO_V30
                     switch (int.Parse(cAppUtils.ERP))
                     {
                         case (int)cAppUtils.ERPType.Primavera:
-                            Primavera9.Primavera9.Imprime(sDocTipo, sInternalStamp, iTipoDoc, sFecha, iSeccao, sModulo, ref sMsg);
+                            Primavera9.Primavera9.Imprime(sTipoDoc, sSerie, iNumero, sFilial, iCopias, sReport, ref sMsg);
                             break;
                         case (int)cAppUtils.ERPType.Primavera10:
-                            Primavera10.Primavera10.Imprime(sDocTipo, sInternalStamp, iTipoDoc, sFecha, iSeccao, sModulo, ref sMsg);
+                            Primavera10.Primavera10.Imprime(sTipoDoc, sSerie, iNumero, sFilial, iCopias, sReport, ref sMsg);
                             break;
                     }
                     cAppUtils.sDocTipo = null;
@@ -1487,14 +1487,13 @@ namespace Driver_GALDERO_V30
                                 case (int)cAppUtils.ERPType.Sendys:
                                     iErrorLevel = 0;
 
-                                    string sSetorAtividadeS = "";
+                                    string sRegimeIvaS = "";
                                     string sMoedaS = "";
 
                                     KappsUtils.cAppUtils.AddLog("A verificar o tipo de documento a integrar", "", 6, ref sLogError, true, false, false);
                                     // Sendys returns a separate transfer flag; a document type not
                                     // matching C, F or S reaches the transfer branch only when
-                                    // that flag is set. The VAT regime is stored in the variable
-                                    // named for the sector.
+                                    // that flag is set.
                                     Sendys.Sendys.pTipoDocIntegrar(out KappsUtils.cAppUtils.sCFType, out KappsUtils.cAppUtils.bVendas, out KappsUtils.cAppUtils.bEncomendas, out KappsUtils.cAppUtils.bCompras, out KappsUtils.cAppUtils.bInternos, out KappsUtils.cAppUtils.bStock, out KappsUtils.cAppUtils.bTransf, out sMsg);
                                     if (KappsUtils.cAppUtils.sCFType.ToUpper() == "C" || KappsUtils.cAppUtils.sCFType.ToUpper() == "F" || KappsUtils.cAppUtils.sCFType.ToUpper() == "S" || KappsUtils.cAppUtils.sCFType.ToUpper() == "TA")
                                     {
@@ -1520,7 +1519,7 @@ namespace Driver_GALDERO_V30
                                                     sMoedaS = row[0].ToString();
                                                     break;
                                                 case "REGIME_IVA":
-                                                    sSetorAtividadeS = row[0].ToString();
+                                                    sRegimeIvaS = row[0].ToString();
                                                     break;
                                             }
                                         }
@@ -1529,7 +1528,7 @@ namespace Driver_GALDERO_V30
                                         {
                                             //VENDAS
                                             if (KappsUtils.cAppUtils.bEncomendas || KappsUtils.cAppUtils.bVendas)
-                                                Sendys.Sendys.pDocVendas(KappsUtils.cAppUtils.dtklinhas, sMoedaS, sSetorAtividadeS, out sMsg);
+                                                Sendys.Sendys.pDocVendas(KappsUtils.cAppUtils.dtklinhas, sMoedaS, sRegimeIvaS, out sMsg);
                                             else
                                             {
                                                 KappsUtils.cAppUtils.AddLog("Erro na integração", "Não detetou documento", 6, ref sLogError, true, false, false);
@@ -1549,7 +1548,7 @@ namespace Driver_GALDERO_V30
                                         {
                                             //COMPRAS
                                             if (KappsUtils.cAppUtils.bEncomendas || KappsUtils.cAppUtils.bCompras)
-                                                Sendys.Sendys.pDocCompras(KappsUtils.cAppUtils.dtklinhas, sMoedaS, sSetorAtividadeS, out sMsg);
+                                                Sendys.Sendys.pDocCompras(KappsUtils.cAppUtils.dtklinhas, sMoedaS, sRegimeIvaS, out sMsg);
                                             else
                                             {
                                                 KappsUtils.cAppUtils.AddLog("Erro na integração", "Não detetou documento", 6, ref sLogError, true, false, false);
@@ -2398,7 +2397,7 @@ namespace Driver_GALDERO_V30
         /// Keeps the fixed height of the Sendys settings row while the row is collapsed to Auto, so
         /// it can be restored.
         /// </summary>
-        private System.Windows.GridLength gl = new System.Windows.GridLength();
+        private GridLength glAlturaSendys = new GridLength();
 
         /// <summary>
         /// Resets every field to its default visibility and window size, then shows only what the
@@ -2438,8 +2437,8 @@ namespace Driver_GALDERO_V30
             TBSistena.IsEnabled = true;
             // The fixed height is saved only while the row is not Auto; otherwise a second change
             // would store Auto and lose it.
-            if (!principal.RowDefinitions[3].Height.IsAuto) gl = principal.RowDefinitions[3].Height;
-            principal.RowDefinitions[3].Height = System.Windows.GridLength.Auto;
+            if (!sendys2.Height.IsAuto) glAlturaSendys = sendys2.Height;
+            sendys2.Height = GridLength.Auto;
             master.Height = 400;
             LBCodExercicio.Visibility = Visibility.Hidden;
             TBCodExer.Visibility = Visibility.Hidden;
@@ -2519,7 +2518,7 @@ namespace Driver_GALDERO_V30
                     // Sendys shows the URL tabs, so the window grows and the row gets back its
                     // saved height.
                     master.Height = 501;
-                    principal.RowDefinitions[3].Height = gl;
+                    sendys2.Height = glAlturaSendys;
                     break;
 
                 case (int)cAppUtils.ERPType.Sage50C:
