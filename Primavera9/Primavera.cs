@@ -168,7 +168,7 @@ namespace Primavera9
         /// Copies each user field that has an ERP field name from its column (prefix + 1..3); the
         /// column is read only then, as it is missing otherwise.
         /// </summary>
-        private static void pCamposUtil(System.Collections.Generic.Dictionary<string, object> dCampos, DataRow dr, string sPrefixo, string[] aNomes)
+        private static void pCamposUtil(Dictionary<string, object> dCampos, DataRow dr, string sPrefixo, string[] aNomes)
         {
             for (int i = 0; i < aNomes.Length; i++)
             {

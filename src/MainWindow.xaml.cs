@@ -1056,10 +1056,9 @@ namespace Driver_GALDERO_V30
                                     iErrorLevel = 0;
 
                                     try{
-                                        short iChecka;
-                                        if (lin_user_field1_integration_name != "") iChecka = short.Parse(lin_user_field1_integration_name);
-                                        if (lin_user_field2_integration_name != "") iChecka = short.Parse(lin_user_field2_integration_name);
-                                        if (lin_user_field3_integration_name != "") iChecka = short.Parse(lin_user_field3_integration_name);
+                                        if (lin_user_field1_integration_name != "") short.Parse(lin_user_field1_integration_name);
+                                        if (lin_user_field2_integration_name != "") short.Parse(lin_user_field2_integration_name);
+                                        if (lin_user_field3_integration_name != "") short.Parse(lin_user_field3_integration_name);
                                     } catch (Exception t_ex) {
                                         iErrorLevel = 15;
                                         sMsg = "[Linha: Nome do campo de utilizador onde vai integrar] em vez do nome tem que indicar o index de 1 a 10" + Environment.NewLine + t_ex.Message;
@@ -2038,23 +2037,17 @@ namespace Driver_GALDERO_V30
         /// <summary>
         /// Loads Eticadata assemblies from the configured API path. Localised resource requests
         /// (culture not neutral) are declined so only the neutral resources load. The name is split
-        /// by comma and parts 1 and 2 are read, so a simple name with fewer than three parts throws
-        /// IndexOutOfRangeException.
+        /// by comma and its culture, part 2, is read, so a simple name with fewer than three parts
+        /// throws IndexOutOfRangeException.
         /// </summary>
         private Assembly currentDomain_AssemblyResolve(object sender, System.ResolveEventArgs args)
         {
             Assembly result;
             string filename = "";
-            Assembly executingAssembly = Assembly.GetExecutingAssembly();
-            AssemblyName[] referencedAssemblies = executingAssembly.GetReferencedAssemblies();
-            string[] refAssemblyName = args.Name.Split(new char[]
-            {
-					','
-            });
+            string[] refAssemblyName = args.Name.Split(new char[] { ',' });
             string assemblyName = refAssemblyName[0];
-            string assemblyLanguage = refAssemblyName[1];
-            string assemblyKey = refAssemblyName[2];
-            if (assemblyName.EndsWith(".resources") && !assemblyKey.EndsWith("neutral"))
+            string assemblyCulture = refAssemblyName[2];
+            if (assemblyName.EndsWith(".resources") && !assemblyCulture.EndsWith("neutral"))
             {
                 result = null;
             }
@@ -2069,12 +2062,7 @@ namespace Driver_GALDERO_V30
                         filename = filename + @"\";
                     filename = filename + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
                 }
-                Assembly resolved = null;
-                if (File.Exists(filename))
-                {
-                    resolved = Assembly.LoadFrom(filename);
-                }
-                result = resolved;
+                result = File.Exists(filename) ? Assembly.LoadFrom(filename) : null;
             }
             return result;
         }
