@@ -401,10 +401,10 @@ namespace Driver_GALDERO_V30
                                 }
                             }
 
-                            string sUO = "";
-                            string sUN = "";
-                            string sTDIniventario = "";
-                            string sRA = "";
+                            string sSetorAtividade = "";
+                            string sMoeda = "";
+                            string sTDInventario = "";
+                            string sRegimeIva = "";
                             string sSeccao = "";
 
                             // Per-user parameters for counts, stored under the integration user's
@@ -428,16 +428,16 @@ namespace Driver_GALDERO_V30
                                 switch (row[1].ToString())
                                 {
                                     case "SETOR":
-                                        sUO = row[0].ToString();
+                                        sSetorAtividade = row[0].ToString();
                                         break;
                                     case "MOEDA":
-                                        sUN = row[0].ToString();
+                                        sMoeda = row[0].ToString();
                                         break;
                                     case "TIPO_DOC_CONTAGENS":
-                                        sTDIniventario = row[0].ToString();
+                                        sTDInventario = row[0].ToString();
                                         break;
                                     case "REGIME_IVA":
-                                        sRA = row[0].ToString();
+                                        sRegimeIva = row[0].ToString();
                                         break;
                                     case "COD_LOTE":
                                         sSeccao = row[0].ToString();
@@ -452,7 +452,7 @@ namespace Driver_GALDERO_V30
 
                             // Every ERP needs the count document type, so the run stops before any
                             // API is initialised.
-                            if (sTDIniventario == "")
+                            if (sTDInventario == "")
                             {
                                 throw new Exception("Código de inventário não está definido nos parâmetros do utilizador");
                             }
@@ -480,7 +480,7 @@ namespace Driver_GALDERO_V30
                                                 throw new Exception(sMsg);
                                             }
 
-                                            Eticadata19.Eticadata19.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sTDIniventario, iTipoContagem, ref sMsg);
+                                            Eticadata19.Eticadata19.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sTDInventario, iTipoContagem, ref sMsg);
                                         } else
                                         {
                                             string sSQLNumContagem = "";
@@ -509,13 +509,13 @@ namespace Driver_GALDERO_V30
                                             sSQLNumContagem = "SELECT lin.intNumContagem ";
                                             sSQLNumContagem += "FROM u_Kapps_StockLines con WITH(NOLOCK) ";
                                             sSQLNumContagem += "LEFT JOIN Mov_InventarioCont_Lin lin WITH(NOLOCK) on ";
-                                            sSQLNumContagem += "   lin.strCodSeccao='" + pSqlText(sODLSEC) + "' and lin.strAbrevTpDoc='" + pSqlText(sTDIniventario) + "' ";
+                                            sSQLNumContagem += "   lin.strCodSeccao='" + pSqlText(sODLSEC) + "' and lin.strAbrevTpDoc='" + pSqlText(sTDInventario) + "' ";
                                             sSQLNumContagem += "   and lin.strCodExercicio='" + pSqlText(sODLEXR) + "' and lin.intNumero=" + iODLNDC.ToString();
                                             sSQLNumContagem += "   and lin.strCodArmazem= con.Warehouse ";
                                             sSQLNumContagem += "   and ISNULL(lin.strCodLocalizacao,'')=ISNULL(con.Location,'') ";
                                             sSQLNumContagem += "   and lin.strCodArtigo=con.Ref ";
                                             sSQLNumContagem += "   and isnull(lin.strCodLote,'')=con.Lot ";
-                                            sSQLNumContagem += "WHERE con.OrigStampHeader='" + pSqlText(sODLSEC) + "*" + pSqlText(sTDIniventario) + "*" + pSqlText(sODLEXR) + "*" + iODLNDC.ToString() + "' ";
+                                            sSQLNumContagem += "WHERE con.OrigStampHeader='" + pSqlText(sODLSEC) + "*" + pSqlText(sTDInventario) + "*" + pSqlText(sODLEXR) + "*" + iODLNDC.ToString() + "' ";
                                             sSQLNumContagem += "and con.Status='A' and con.Syncr='N' and lin.intNumContagem is not null ";
                                             sSQLNumContagem += "GROUP BY lin.intNumContagem";
 
@@ -543,7 +543,7 @@ namespace Driver_GALDERO_V30
                                             foreach (DataRow dr in KappsUtils.cAppUtils.dtkCabInventarios.Rows)
                                             {
                                                 iNumContagem = int.Parse(dr["intNumContagem"].ToString());
-                                                Eticadata19.Eticadata19.pInventarioAssistido(sTDIniventario, sODLEXR, sODLSEC, iODLNDC, iNumContagem, out sMsg);
+                                                Eticadata19.Eticadata19.pInventarioAssistido(sTDInventario, sODLEXR, sODLSEC, iODLNDC, iNumContagem, out sMsg);
                                                 if (sMsg != "")
                                                 {
                                                     iErrorLevel = 5;
@@ -628,7 +628,7 @@ namespace Driver_GALDERO_V30
                                     {
                                         KappsUtils.cAppUtils.AddLog("A iniciar a integração" + " - " +  KappsUtils.cAppUtils.sCFType.ToUpper(), "", 5, ref sLogError, true, false, false);
 
-                                        Sage100c.Sage100c.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sUO, sUN, sTDIniventario, sRA, iTipoContagem, ref sMsg);
+                                        Sage100c.Sage100c.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sSetorAtividade, sMoeda, sTDInventario, sRegimeIva, iTipoContagem, ref sMsg);
                                         if (sMsg != "")
                                         {
                                             iErrorLevel = 2;
@@ -659,7 +659,7 @@ namespace Driver_GALDERO_V30
                                     iErrorLevel = 0;
 
                                     KappsUtils.cAppUtils.AddLog("A iniciar a integração" + " - " +  KappsUtils.cAppUtils.sCFType.ToUpper(), "", 6, ref sLogError, true, false, false);
-                                    Sendys.Sendys.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sUN, sTDIniventario, iTipoContagem, ref sMsg);
+                                    Sendys.Sendys.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sMoeda, sTDInventario, iTipoContagem, ref sMsg);
                                     if (sMsg != "")
                                     {
                                         iErrorLevel = 2;
@@ -685,7 +685,7 @@ namespace Driver_GALDERO_V30
                                         KappsUtils.cAppUtils.AddLog("A iniciar a integração" + " - " +  KappsUtils.cAppUtils.sCFType.ToUpper(), "", 7, ref sLogError, true, false, false);
                                         // Sage 50c takes the COD_LOTE parameter in the position
                                         // named for the section.
-                                        Sage50c.Sage50c.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sTDIniventario, sUN, sSeccao, iTipoContagem, ref sMsg);
+                                        Sage50c.Sage50c.pInventario(KappsUtils.cAppUtils.dtkCabInventarios, KappsUtils.cAppUtils.dtkLinInventarios, sTDInventario, sMoeda, sSeccao, iTipoContagem, ref sMsg);
                                         if (sMsg != "")
                                         {
                                             iErrorLevel = 2;
